@@ -134,6 +134,20 @@ namespace DbPdf.Tests
         }
 
         [Fact]
+        public void RunExecutesTheCommandPerDocument()
+        {
+            MakePdf(new[]
+            {
+                new[] { "~~!:~~@Name:Ann~~@Acct:41>x", "Statement for Ann" },
+                new[] { "Ann page two" },
+                new[] { "~~!:~~@Name:Bob~~@Acct:52&x", "Statement for Bob" },
+            });
+            string output = Run("--in=in.pdf", "--out=out/##-#Name#.pdf", "--tag=~~", "--run=echo #DOC# #Acct# #SPG#-#EPG# #TAG#", "auto", "~~");
+
+            Assert.Equal(new[] { "1 41x 1-2 out/0001-Ann.tag", "2 52x 3-3 out/0002-Bob.tag" }, output.Split('\n', StringSplitOptions.RemoveEmptyEntries));
+        }
+
+        [Fact]
         public void ErrorsAreReported()
         {
             Assert.StartsWith("Error processing command line options - ", Run("--in"));
