@@ -13,7 +13,7 @@ namespace DbPdf.Tests
 
     public class ProgramTests
     {
-        private readonly string[][] CoverAnnBobCy =
+        private readonly string[][] _coverAnnBobCy =
         {
             new[] { "Cover page" },
             new[] { "~~!:~~@Name:Ann~~@Acct:41", "Statement for Ann" },
@@ -81,7 +81,7 @@ namespace DbPdf.Tests
         [Fact]
         public void AutoSplitsAtEachMarkerIntoNumberedDocuments()
         {
-            MakePdf(CoverAnnBobCy);
+            MakePdf(_coverAnnBobCy);
             Run("--in=in.pdf", "--out=out/sub/##_#SPG#-#EPG#.pdf", "auto", "~~");
 
             Assert.Equal(new[] { "in.pdf", "out/sub/0001_1-1.pdf", "out/sub/0002_2-4.pdf", "out/sub/0003_5-5.pdf", "out/sub/0004_6-6.pdf" }, OutputFiles("*"));
@@ -94,7 +94,7 @@ namespace DbPdf.Tests
         [Fact]
         public void WithoutAutoAllPagesMakeOneDocument()
         {
-            MakePdf(CoverAnnBobCy);
+            MakePdf(_coverAnnBobCy);
             Run("--in=in.pdf", "--out=out/#DOC#_#EPG#.pdf");
 
             Assert.Equal(new[] { "out/1_6.pdf" }, OutputFiles("out/*"));
@@ -104,8 +104,8 @@ namespace DbPdf.Tests
         [Fact]
         public void PageTagsNameTheOutputAndFillTheTagFile()
         {
-            CoverAnnBobCy[3] = new[] { "Ann page three", "see ~~@Ref:9" };
-            MakePdf(CoverAnnBobCy);
+            _coverAnnBobCy[3] = new[] { "Ann page three", "see ~~@Ref:9" };
+            MakePdf(_coverAnnBobCy);
             Run("--in=in.pdf", "--out=out/##_#Name#.pdf", "--tag=~~", "--tag=#PDF#", "auto", "~~");
 
             Assert.Equal(new[] { "out/0002_Ann.tag", "out/0003_Bob.tag", "out/0004_Cy.tag" }, OutputFiles("*.tag"));
@@ -117,7 +117,7 @@ namespace DbPdf.Tests
         [Fact]
         public void TagsAreReadFromTheTagsFile()
         {
-            MakePdf(CoverAnnBobCy);
+            MakePdf(_coverAnnBobCy);
             File.WriteAllLines(Path.Combine(_folder, "tags.txt"), new[] { "~~", "#pdf#" });
             Run("--in=in.pdf", "--out=#Acct#.pdf", "--tags=tags.txt", "auto", "~~");
 
@@ -127,7 +127,7 @@ namespace DbPdf.Tests
         [Fact]
         public void DiscardDropsThePagesBeforeTheFirstMarker()
         {
-            MakePdf(CoverAnnBobCy);
+            MakePdf(_coverAnnBobCy);
             Run("--in=in.pdf", "--out=out/##_#SPG#.pdf", "discard", "auto", "~~");
 
             Assert.Equal(new[] { "out/0001_2.pdf", "out/0002_5.pdf", "out/0003_6.pdf" }, OutputFiles("out/*"));
