@@ -40,7 +40,7 @@ namespace DbPdf
                 else
                 {
                     string tagFileName = "";
-                    if (PDFFileName.Substring(PDFFileName.Length - 4, 4).ToUpper() == ".PDF")
+                    if (PDFFileName.ToUpper().EndsWith(".PDF"))
                     {
                         tagFileName = PDFFileName.Substring(0, PDFFileName.Length - 4) + ".tag";
                     }

@@ -57,7 +57,7 @@ namespace DBPdf
                     ReadTagFile();
                 }
             }
-            catch (OptionException oex)
+            catch (Exception oex) when (oex is OptionException || oex is IOException)
             {
                 Console.WriteLine("Error processing command line options - " + oex.Message);
                 return;
@@ -79,6 +79,7 @@ namespace DBPdf
 
                 foreach (PdfDocument pdfDocument in pdfDocuments)
                 {
+                    org.apache.pdfbox.pdmodel.PDDocument inputDocument = null, outputDocument = null;
                     try
                     {
                         if (pdfDocument.DocumentTags.Count > 0)
@@ -105,12 +106,12 @@ namespace DBPdf
                             File.Delete(pdfDocument.PDFFileName);
                         }
       
-                        org.apache.pdfbox.pdmodel.PDDocument inputDocument = org.apache.pdfbox.pdmodel.PDDocument.load(_pdfFileIn);
+                        inputDocument = org.apache.pdfbox.pdmodel.PDDocument.load(_pdfFileIn);
                         org.apache.pdfbox.util.Splitter splitter = new org.apache.pdfbox.util.Splitter();
                         splitter.setStartPage(pdfDocument.DocumentStartPage);
                         splitter.setEndPage(pdfDocument.DocumentEndPage);                   
-                        splitter.setSplitAtPage(1000);                        
-                        org.apache.pdfbox.pdmodel.PDDocument outputDocument = (org.apache.pdfbox.pdmodel.PDDocument)splitter.split(inputDocument).get(0);
+                        splitter.setSplitAtPage(pdfDocument.DocumentEndPage);                        
+                        outputDocument = (org.apache.pdfbox.pdmodel.PDDocument)splitter.split(inputDocument).get(0);
                         outputDocument.save(pdfDocument.PDFFileName);
                         outputDocument.close();
                         outputDocument = null;
@@ -136,6 +137,8 @@ namespace DBPdf
                     catch(Exception ex)
                     {
                         Console.WriteLine("Error processing pages " + pdfDocument.DocumentStartPage.ToString() + " to " + pdfDocument.DocumentEndPage.ToString() + " to create file '" + pdfDocument.PDFFileName + "' - " + ex.Message + " : " + ex.StackTrace);
+                        outputDocument?.close();
+                        inputDocument?.close();
                     }
                 }
 
@@ -348,9 +351,9 @@ namespace DBPdf
                 }
             }
 
-            catch (Exception ex)
+            catch (Exception)
             {
-                Console.WriteLine("Error processing PDF document - " + ex.Message);
+                throw;
 
             }
             finally
@@ -376,7 +379,7 @@ namespace DBPdf
             line = file.ReadLine();
             if (line != null && !_tags.Contains(line.ToUpper()))
             {
-                _tags.Add(line);
+                _tags.Add(line.ToUpper());
             }
             while (line != null)
             {

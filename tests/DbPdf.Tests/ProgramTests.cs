@@ -151,6 +151,7 @@ namespace DbPdf.Tests
         public void ErrorsAreReported()
         {
             Assert.StartsWith("Error processing command line options - ", Run("--in"));
+            Assert.StartsWith("Error processing command line options - Could not find file", Run("--in=in.pdf", "--tags=missing.txt"));
             Assert.StartsWith("Error processing PDF document - ", Run("--in=missing.pdf", "--out=out.pdf"));
         }
     }
