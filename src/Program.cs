@@ -264,9 +264,7 @@ namespace DBPdf
                             if (l.Contains("~~"))
                             {
 
-                                int i = 0;
-
-                                i = l.IndexOf("~~");
+                                int i = l.IndexOf("~~");
 
 
                                 string[] pageTags = l.Substring(i).Replace("~~!:", "").Split(new string[] { "~~@" }, StringSplitOptions.RemoveEmptyEntries);
@@ -311,7 +309,7 @@ namespace DBPdf
                     firstPageOffset++;
                 }
 
-                if (sequentialDocumentRanges.Count<KeyValuePair<int, int>>() == 0)
+                if (sequentialDocumentRanges.Count == 0)
                 {
                     sequentialDocumentRanges.Add(1, firstPageOffset - 1);
                 }
