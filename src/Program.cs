@@ -230,7 +230,7 @@ namespace DBPdf
 
                 document = org.apache.pdfbox.pdmodel.PDDocument.load(_pdfFileIn);
 
-                org.apache.pdfbox.util.PDFTextStripper s = new org.apache.pdfbox.util.PDFTextStripper();
+                org.apache.pdfbox.util.PDFTextStripper textStripper = new org.apache.pdfbox.util.PDFTextStripper();
 
                 _pdfEndPage = document.getNumberOfPages();
 
@@ -245,15 +245,15 @@ namespace DBPdf
 
                 for (int pageNum = 1; pageNum < _pdfEndPage + 1; pageNum++)
                 {
-                    s.setStartPage(pageNum);
-                    s.setEndPage(pageNum);
+                    textStripper.setStartPage(pageNum);
+                    textStripper.setEndPage(pageNum);
 
 
                     PdfPage pdfPage = new PdfPage();
                     pdfPage.PageNumber = pageNum;
 
 
-                    string pageText = s.getText(document);
+                    string pageText = textStripper.getText(document);
                     string[] linesOfText = pageText.Split(new string[] { Environment.NewLine }, StringSplitOptions.None);
 
 
