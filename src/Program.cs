@@ -228,7 +228,7 @@ namespace DBPdf
             {
 
 
-                document = org.apache.pdfbox.pdmodel.PDDocument.load(_pdfFileIn);
+                document = org.apache.pdfbox.pdmodel.PDDocument.load(fileName);
 
                 org.apache.pdfbox.util.PDFTextStripper textStripper = new org.apache.pdfbox.util.PDFTextStripper();
 
