@@ -348,12 +348,6 @@ namespace DBPdf
 
                 }
             }
-
-            catch (Exception)
-            {
-                throw;
-
-            }
             finally
             {
                 if (document != null)
